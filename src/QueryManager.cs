@@ -29,8 +29,8 @@ namespace Torvoza.Common
         public string ConditionTableName { get; set; }
         public int ConditionCount
         {
-            // Only valid after InitConditionTable; the DataSet constructors never assign
-            // conditionData, so this throws a null reference for them.
+            // Counts the rows of the condition table, made by InitConditionTable or handed in to
+            // a DataSet constructor.
             get { return conditionData.Rows.Count; }
         }
 
@@ -107,10 +107,11 @@ namespace Torvoza.Common
         }
         public QueryManager(DataSet ds)
         {
-            // conditionData stays null on this path, so the AddCondition overloads that add rows
-            // throw until a table is created some other way.
+            // The condition table handed in becomes conditionData, so AddCondition adds its rows
+            // there.
             this.QueryCondition = ds;
             ConditionTableName = CONDITION_TABLENAME_DEFAULT;
+            conditionData = ds.Tables[ConditionTableName];
             AddPrimaryKey();
         }
         public QueryManager(DataSet ds, string conditionTableName)
@@ -119,6 +120,7 @@ namespace Torvoza.Common
             // A name already starting with "__" is only lower-cased; any other is wrapped, so
             // "__goods__" and "goods" both map to the same table.
             this.ConditionTableName = ConvertConditionTableName(conditionTableName);
+            conditionData = ds.Tables[ConditionTableName];
             AddPrimaryKey();
         }
         public QueryManager(string conditionTableName)
@@ -185,8 +187,8 @@ namespace Torvoza.Common
                     QueryCondition.Tables.RemoveAt(i);
                 }
             }
-            // dictQueryCondition is not cleared here, so AddSQLCondition for an id already
-            // registered will throw on the duplicate key.
+            // The registered SQL conditions go too, so the same ids can be added for the next search.
+            dictQueryCondition.Clear();
             QueryCondition.Tables[this.ConditionTableName].Rows.Clear();
         }
         #endregion
@@ -246,18 +248,16 @@ namespace Torvoza.Common
             // rather than matched against NULL.
             if (data == null)
                 return;
-            // Exact type check: a subclass of DataTable or DataSet falls through to the string
-            // branch.
-            if (data.GetType() == typeof(DataTable))
+            // A subclass of DataTable or DataSet (a typed DataSet's table) is taken as one too.
+            if (data is DataTable)
             {
                 AddCondition(id, caption, (DataTable)data);
             }
-            else if (data.GetType() == typeof(DataSet))
+            else if (data is DataSet)
             {
                 var ds = data as DataSet;
-                // Unlike the string path, the id here is not lower-cased, so a mixed-case id will
-                // not be found by the lower-casing lookups.
-                conditionData.Rows.Add(new object[] { id, caption, displayData, ConditionType.DataSet });
+                // The id is lower-cased like the other paths, so GetConditionSQL finds the row.
+                conditionData.Rows.Add(new object[] { id.ToLower(), caption, displayData, ConditionType.DataSet });
                 foreach (DataTable dt in ds.Tables)
                 {
                     // Tables are copied because a DataTable can belong to only one DataSet; a name
@@ -290,9 +290,9 @@ namespace Torvoza.Common
         /// </summary>
         public void AddCondition(string id, string caption, string data, ConditionType conditionType = ConditionType.Default)
         {
-            // Null data throws here; whitespace-only data is dropped. Adding the same id twice
-            // throws, since ID is the primary key.
-            if (string.IsNullOrEmpty(data.Trim()))
+            // Null or whitespace-only data is dropped. Adding the same id twice throws, since ID
+            // is the primary key.
+            if (string.IsNullOrWhiteSpace(data))
                 return;
             conditionData.Rows.Add(new object[] { id.ToLower(), caption, data, conditionType});
         }
@@ -526,9 +526,9 @@ namespace Torvoza.Common
                 object value = dr["Data"];
                 if (! string.IsNullOrEmpty(dictQueryCondition[id].ConditionSQL))
                 {
-                    // Prebuilt SQL (IN list, EXISTS, rights) is emitted as is; a parameter named
-                    // after the id is still added below even though this SQL does not use it.
+                    // Prebuilt SQL (IN list, EXISTS, rights) is emitted as is and has no parameter.
                     sb.AppendLine(dictQueryCondition[id].ConditionSQL);
+                    continue;
                 }
                 else
                 {
@@ -546,7 +546,7 @@ namespace Torvoza.Common
                     if (dbType == DbType.DateTime)
                     {
                         if (Strings.Right(id, 3).ToLower().Equals(@"end") && !IsDateTimeContainsTime(value))
-                            value = value + @" 23:59:59.997";
+                            value = Convert.ToDateTime(value).ToString(@"yyyy-MM-dd") + @" 23:59:59.997";
                         sb.AppendLine(string.Format("   AND {0} {1} @{2}", fieldName, code, id));
                     }
                     else if (dbType == DbType.Boolean)
