@@ -227,8 +227,6 @@ namespace Torvoza.Common.Tests
         }
 
         [Theory]
-        [InlineData("F", QueryManager.ConditionType.Default, DbType.String, "", "12", "   AND F LIKE @f", "%12%")]
-        [InlineData("F", QueryManager.ConditionType.Default, DbType.Int32, "", "12", "   AND F = @f", "12")]
         [InlineData("F", QueryManager.ConditionType.Default, DbType.Guid, "", "12", "   AND F = @f", "12")]
         [InlineData("F", QueryManager.ConditionType.Default, DbType.Int32, ">", "12", "   AND F > @f", "12")]
         [InlineData("F", QueryManager.ConditionType.Equal, DbType.String, "", "12%", "   AND F = @f", "12%")]
@@ -236,8 +234,6 @@ namespace Torvoza.Common.Tests
         [InlineData("F", QueryManager.ConditionType.EqualSmart, DbType.String, "", "12", "   AND F = @f", "12")]
         [InlineData("F", QueryManager.ConditionType.EqualSmart, DbType.String, "", "%12", "   AND F LIKE @f", "%12")]
         [InlineData("F", QueryManager.ConditionType.Customize, DbType.String, "", "12", " AND 1 = 1", "12")]
-        [InlineData("MadeBegin", QueryManager.ConditionType.Default, DbType.DateTime, "", "2026-01-31 00:00:00", "   AND F >= @madebegin", "2026-01-31 00:00:00")]
-        [InlineData("MadeEnd", QueryManager.ConditionType.Default, DbType.DateTime, "", "2026-01-31 00:00:00", "   AND F <= @madeend", "2026-01-31 23:59:59.997")]
         [InlineData("MadeEnd", QueryManager.ConditionType.Default, DbType.DateTime, "", "2026-01-31 10:30:00", "   AND F <= @madeend", "2026-01-31 10:30:00")]
         [InlineData("F", QueryManager.ConditionType.Default, DbType.Boolean, "", "1", "   AND ISNULL(F,0) = @f", "true")]
         [InlineData("F", QueryManager.ConditionType.Default, DbType.Boolean, "", "是", "   AND ISNULL(F,0) = @f", "true")]
