@@ -543,11 +543,12 @@ namespace Torvoza.Common
                         continue;
                     }
 
-                    if (dbType == DbType.DateTime)
+                    // A customize condition ("#") on a date writes only "AND 1 = 1" below.
+                    if (dbType == DbType.DateTime && code != "#")
                     {
                         if (Strings.Right(id, 3).ToLower().Equals(@"end") && !IsDateTimeContainsTime(value))
                             value = Convert.ToDateTime(value).ToString(@"yyyy-MM-dd") + @" 23:59:59.997";
-                        sb.AppendLine(string.Format("   AND {0} {1} @{2}", fieldName, code, id));
+                        sb.AppendLine(string.Format("   AND {0} {1} @{2}", fieldName, code == "==" ? "=" : code, id));
                     }
                     else if (dbType == DbType.Boolean)
                     {
@@ -576,8 +577,8 @@ namespace Torvoza.Common
                         }
                         else
                         {
-                            if (id == EMPTYDATA)
-                                sb.AppendLine(string.Format("   AND ISNULL({0}, '') = @{1}", fieldName, id));
+                            if (value.ToString() == EMPTYDATA)
+                                sb.AppendLine(string.Format("   AND ISNULL({0}, '') = ''", fieldName));
                             else
                                 sb.AppendLine(string.Format("   AND {0} = @{1}", fieldName, id));
                         }
@@ -621,7 +622,7 @@ namespace Torvoza.Common
         /// <summary>true: "true", "√", "是", 否则传回 false</summary>
         public bool GetBooleanDataByID(string id)
         {
-            return GetDataByID(id).Equals("true") || GetDataByID(id).Equals("√") || GetDataByID(id).Equals("是");
+            return GetDataByID(id).Equals("true", StringComparison.OrdinalIgnoreCase) || GetDataByID(id).Equals("√") || GetDataByID(id).Equals("是");
         }
         public bool ExistsByID(string id)
         {

@@ -213,6 +213,7 @@ namespace Torvoza.Common.Tests
             qm.AddCondition("Name", "Tea");
             qm.AddCondition("Active", "是");
             qm.AddCondition("Deleted", "0");
+            qm.AddCondition("Checked", true);
             qm.AddCondition("idGoods", List(typeof(int), 1, 2));
 
             Assert.Equal("Tea", qm.GetDataByID("NAME"));
@@ -220,10 +221,11 @@ namespace Torvoza.Common.Tests
             Assert.Equal(QueryManager.ConditionType.Many, qm.GetConditionTypeByID("idGoods"));
             Assert.Equal(QueryManager.ConditionType.Default, qm.GetConditionTypeByID("Missing"));
             Assert.True(qm.GetBooleanDataByID("Active"));
+            Assert.True(qm.GetBooleanDataByID("Checked"));
             Assert.False(qm.GetBooleanDataByID("Deleted"));
             Assert.True(qm.ExistsByID("idgoods"));
             Assert.False(qm.ExistsByID("Missing"));
-            Assert.Equal(4, qm.ConditionCount);
+            Assert.Equal(5, qm.ConditionCount);
         }
 
         [Theory]
@@ -232,8 +234,11 @@ namespace Torvoza.Common.Tests
         [InlineData("F", QueryManager.ConditionType.Equal, DbType.String, "", "12%", "   AND F = @f", "12%")]
         [InlineData("F", QueryManager.ConditionType.Equal, DbType.String, "", " [空] ", "   AND ISNULL(F, '') = ''", " [空] ")]
         [InlineData("F", QueryManager.ConditionType.EqualSmart, DbType.String, "", "12", "   AND F = @f", "12")]
+        [InlineData("F", QueryManager.ConditionType.EqualSmart, DbType.String, "", " [空] ", "   AND ISNULL(F, '') = ''", " [空] ")]
         [InlineData("F", QueryManager.ConditionType.EqualSmart, DbType.String, "", "%12", "   AND F LIKE @f", "%12")]
         [InlineData("F", QueryManager.ConditionType.Customize, DbType.String, "", "12", " AND 1 = 1", "12")]
+        [InlineData("F", QueryManager.ConditionType.Customize, DbType.DateTime, "", "2026-01-31 10:30:00", " AND 1 = 1", "2026-01-31 10:30:00")]
+        [InlineData("F", QueryManager.ConditionType.Equal, DbType.DateTime, "", "2026-01-31 10:30:00", "   AND F = @f", "2026-01-31 10:30:00")]
         [InlineData("MadeEnd", QueryManager.ConditionType.Default, DbType.DateTime, "", "2026-01-31 10:30:00", "   AND F <= @madeend", "2026-01-31 10:30:00")]
         [InlineData("F", QueryManager.ConditionType.Default, DbType.Boolean, "", "1", "   AND ISNULL(F,0) = @f", "true")]
         [InlineData("F", QueryManager.ConditionType.Default, DbType.Boolean, "", "是", "   AND ISNULL(F,0) = @f", "true")]
