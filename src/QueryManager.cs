@@ -336,9 +336,9 @@ namespace Torvoza.Common
             // Example: condition table "__goods__" and id "idgoods" give "__goods__$idgoods$".
             return string.Format(@"{0}${1}$", this.ConditionTableName, id);
         }
-        public static string GetDataTableNameByID(string conditonTableName, string id)
+        public static string GetDataTableNameByID(string conditionTableName, string id)
         {
-            return string.Format(@"{0}${1}$", conditonTableName, id);
+            return string.Format(@"{0}${1}$", conditionTableName, id);
         }
         #endregion
 
@@ -387,7 +387,7 @@ namespace Torvoza.Common
             if (!QueryCondition.Tables.Contains(tableID)) return;
             // The temporary-table path is skipped whenever the list holds the empty marker,
             // because that marker needs the ISNULL branch below.
-            if (QueryCondition.Tables[tableID].Rows.Count > IN_ROWCOUNT && ! ExistsEmpytData(QueryCondition.Tables[tableID]))
+            if (QueryCondition.Tables[tableID].Rows.Count > IN_ROWCOUNT && ! ExistsEmptyData(QueryCondition.Tables[tableID]))
             {
                 // The created table's name is kept in Condition.TableName so Dispose can drop it;
                 // Database and Connection must be set before this call.
@@ -422,7 +422,7 @@ namespace Torvoza.Common
             );
         }
 
-        private bool ExistsEmpytData(DataTable data)
+        private bool ExistsEmptyData(DataTable data)
         {
             // Non-string value columns cannot hold the text marker, so they are treated as having
             // no empty entry.
